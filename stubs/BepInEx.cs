@@ -46,7 +46,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -74,11 +73,9 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin LoadPlugin(Type pluginType)
         {
             BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>();
-            var info = new PluginInfo { Metadata = metadata };
-            PluginInfos[metadata.GUID] = info;
+            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             Console.WriteLine($"[Info   :   BepInEx] Loading [{metadata.Name} {metadata.Version}]");
-            info.Instance = (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(pluginType);
-            return info.Instance;
+            return (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(pluginType);
         }
     }
 }

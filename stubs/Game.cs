@@ -70,8 +70,8 @@ public class SEMan
 
 public class HitData
 {
-    public enum DamageType { Blunt, Slash, Pierce, Fire, Frost, Poison }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune }
+    public enum DamageType { Blunt, Fire, Frost, Poison }
+    public enum DamageModifier { Normal, Resistant }
 
     public struct DamageModPair
     {
@@ -338,7 +338,7 @@ public class CraftingStation : MonoBehaviour
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     public static MessageHud instance;
     public readonly List<string> m_shown = new List<string>();

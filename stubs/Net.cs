@@ -163,8 +163,6 @@ public class ZRpc
 
     public ZRpc(ZSocket socket) { m_socket = socket; }
 
-    public ZSocket GetSocket() => m_socket;
-
     public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
 
     public void Register<T>(string name, Action<ZRpc, T> f)
