@@ -367,6 +367,10 @@ namespace JalvaLix.HungerPangs
             //  --autoEatPercent%  auto-re-eat fires
             //   0%  food expires
             float foodRate = GetFoodRate();
+            // A food eaten with TimeControl scaling runs for its burn time x the multiplier (see the
+            // EatFood postfix), so its share is taken of that, with the same multipliers ignored.
+            float timeScale = scaleWithTimeControl.Value ? GetTimeControlMultiplier() : 1f;
+            if (timeScale <= 0f || Mathf.Abs(timeScale - 1f) <= 0.001f) timeScale = 1f;
             for (int i = 0; i < foods.Count; i++)
             {
                 Player.Food food = foods[i];
@@ -374,7 +378,7 @@ namespace JalvaLix.HungerPangs
                 this.seenThisTick.Add(itemName);
 
                 float remainingTime           = food.m_time;
-                float totalDuration           = food.m_item.m_shared.m_foodBurnTime;
+                float totalDuration           = food.m_item.m_shared.m_foodBurnTime * timeScale;
                 // Example: 270 s left of an 1800 s food gives 15%. A food with no burn time reads
                 // as 0%, so once eligible it meets both thresholds at once.
                 float percentRemaining = totalDuration > 0f ? (remainingTime / totalDuration) * 100f : 0f;

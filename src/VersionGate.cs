@@ -45,8 +45,8 @@ public static class VersionGate
     public static Action<ZRpc> OnPeerValidated;
 
     /// <summary>
-    /// Keyed by the connection's ZRpc object, so validation holds for that connection only. The set
-    /// is emptied only on ZNet shutdown.
+    /// Keyed by the connection's ZRpc object, so validation holds for that connection only. Ended
+    /// connections are dropped when the next one arrives, and the set is emptied on ZNet shutdown.
     /// </summary>
     private static readonly HashSet<ZRpc> _validatedPeers = new();
 
@@ -60,6 +60,8 @@ public static class VersionGate
 
             if (__instance.IsServer())
             {
+                // Connections that have ended since the last one leave the validated set.
+                _validatedPeers.RemoveWhere(r => !r.IsConnected());
                 // The server also sends its own version so the client can detect and report a
                 // mismatch, even though the kick itself happens on the server.
                 peer.m_rpc.Register<string>(RpcVersion, OnServerReceiveClientVersion);

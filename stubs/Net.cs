@@ -163,6 +163,8 @@ public class ZRpc
 
     public ZRpc(ZSocket socket) { m_socket = socket; }
 
+    public bool IsConnected() => m_socket.IsConnected();
+
     public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, pkg) => f(rpc);
 
     public void Register<T>(string name, Action<ZRpc, T> f)
