@@ -22,7 +22,7 @@ namespace JalvaLix.HungerPangs
     /// GetTimeControlMultiplier looks TimeControl up by this same GUID at runtime.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("jalvalix.time_control", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(TimeControlGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class HungerPangs : BaseUnityPlugin
     {
         public const string PluginGuid    = "jalvalix.hungerpangs";

@@ -65,7 +65,7 @@ public static class VersionGate
                 // The server also sends its own version so the client can detect and report a
                 // mismatch, even though the kick itself happens on the server.
                 peer.m_rpc.Register<string>(RpcVersion, OnServerReceiveClientVersion);
-                peer.m_rpc.Invoke(RpcVersion, new object[] { "1.4.0" });
+                peer.m_rpc.Invoke(RpcVersion, new object[] { HungerPangs.PluginVersion });
             }
             else
             {
@@ -75,7 +75,7 @@ public static class VersionGate
                 VersionMismatch = false;
                 ExpectedServerVersion = null;
                 peer.m_rpc.Register<string>(RpcVersion, OnClientReceiveServerVersion);
-                peer.m_rpc.Invoke(RpcVersion, new object[] { "1.4.0" });
+                peer.m_rpc.Invoke(RpcVersion, new object[] { HungerPangs.PluginVersion });
             }
         }
     }
@@ -97,8 +97,7 @@ public static class VersionGate
                 if (!_validatedPeers.Contains(rpc))
                 {
                     HungerPangs.Log?.LogWarning("[HungerPangs] Kicking peer without a matching HungerPangs version.");
-                    // ConnectionStatus.ErrorVersion
-                    rpc.Invoke("Error", new object[] { 3 });
+                    rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
                     return false;
                 }
                 return true;
@@ -145,14 +144,14 @@ public static class VersionGate
     {
         // Ordinal comparison needs an exact match, so "1.4" or "1.4.0 " fails. A mismatch is only
         // logged here; the refusal happens in the RPC_PeerInfo prefix.
-        if (string.Equals(clientVersion, "1.4.0", StringComparison.Ordinal))
+        if (string.Equals(clientVersion, HungerPangs.PluginVersion, StringComparison.Ordinal))
         {
             _validatedPeers.Add(rpc);
             HungerPangs.Log?.LogInfo($"[HungerPangs] Client presented matching version {clientVersion}.");
         }
         else
         {
-            HungerPangs.Log?.LogWarning($"[HungerPangs] Client version '{clientVersion}' != server '1.4.0'; will be disconnected at handshake.");
+            HungerPangs.Log?.LogWarning($"[HungerPangs] Client version '{clientVersion}' != server '{HungerPangs.PluginVersion}'; will be disconnected at handshake.");
         }
     }
 
@@ -161,11 +160,11 @@ public static class VersionGate
         _serverSentVersion = true;
         ConnectedToVanillaServer = false;
 
-        if (!string.Equals(serverVersion, "1.4.0", StringComparison.Ordinal))
+        if (!string.Equals(serverVersion, HungerPangs.PluginVersion, StringComparison.Ordinal))
         {
             VersionMismatch = true;
             ExpectedServerVersion = serverVersion;
-            HungerPangs.Log?.LogWarning($"[HungerPangs] Server runs version '{serverVersion}' but this client is '1.4.0'; expect a version-mismatch disconnect.");
+            HungerPangs.Log?.LogWarning($"[HungerPangs] Server runs version '{serverVersion}' but this client is '{HungerPangs.PluginVersion}'; expect a version-mismatch disconnect.");
         }
         else
         {
@@ -198,7 +197,6 @@ public static class VersionGate
                 object label = Traverse.Create(__instance).Field("m_connectionFailedError").GetValue();
                 if (label == null) return;
 
-                string ourVer = "1.4.0";
                 // Falls back to generic wording when the server's reply carried an empty version
                 // string.
                 string serverVer = string.IsNullOrEmpty(VersionGate.ExpectedServerVersion)
@@ -206,7 +204,7 @@ public static class VersionGate
                     : VersionGate.ExpectedServerVersion;
 
                 string msg = $"Hunger Pangs: version mismatch.\n" +
-                             $"This server requires {serverVer} — you have {ourVer}.\n" +
+                             $"This server requires {serverVer} — you have {HungerPangs.PluginVersion}.\n" +
                              $"Update the mod to match the server.";
                 Traverse.Create(label).Property("text").SetValue(msg);
             }
