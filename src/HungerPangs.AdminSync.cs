@@ -5,11 +5,8 @@
  * RPC. Clients register the handler when they connect, store the flag in IsAdmin and raise
  * OnAdminStatusChanged. Shutdown resets the flag to false and raises the callback again.
  */
-using BepInEx;
-using BepInEx.Bootstrap;
 using System.Reflection;
 using HarmonyLib;
-using UnityEngine;
 
 namespace JalvaLix.HungerPangs
 {
@@ -19,11 +16,11 @@ namespace JalvaLix.HungerPangs
         /// Set only by a client-side push or by shutdown; on the server instance it stays false
         /// because the handler returns early there.
         /// </summary>
-        public static bool       IsAdmin   { get; private set; }
+        public static bool IsAdmin { get; private set; }
         /// <summary>
         /// Raised after every client update and after shutdown, so subscribers can re-read IsAdmin.
         /// </summary>
-        public static System.Action OnAdminStatusChanged;                    
+        public static System.Action OnAdminStatusChanged;
 
         private const string RpcAdmin = "HungerPangs_Admin";
 
@@ -88,9 +85,9 @@ namespace JalvaLix.HungerPangs
         /// Reflection handles are looked up on first use and reused; a null handle makes the lookup
         /// return false.
         /// </summary>
-        private static System.Reflection.FieldInfo  _peersField;
-        private static System.Reflection.FieldInfo  _adminListField;
-        private static System.Reflection.MethodInfo _listContainsId;
+        private static FieldInfo  _peersField;
+        private static FieldInfo  _adminListField;
+        private static MethodInfo _listContainsId;
 
         [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
         private static class OnNewConnectionPatch

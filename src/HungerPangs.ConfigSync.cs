@@ -7,11 +7,9 @@
  * set, and then broadcasts once. Shutdown forgets the server connection and restores the local
  * values.
  */
-using BepInEx;
 using BepInEx.Configuration;
 using System.Reflection;
 using HarmonyLib;
-using UnityEngine;
 
 namespace JalvaLix.HungerPangs
 {
@@ -172,7 +170,7 @@ namespace JalvaLix.HungerPangs
         /// </summary>
         private static ZRpc _serverRpc;
         internal static bool Suppressing;
-        private static System.Reflection.FieldInfo _peersField;
+        private static FieldInfo _peersField;
 
         [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
         private static class OnNewConnectionPatch

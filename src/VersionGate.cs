@@ -8,9 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace JalvaLix.HungerPangs;
 
@@ -105,10 +103,7 @@ public static class VersionGate
 
             // If no version reply has been handled by the time peer info arrives, the server is
             // treated as not running the add-on.
-            if (!_serverSentVersion)
-                ConnectedToVanillaServer = true;
-            else
-                ConnectedToVanillaServer = false;
+            ConnectedToVanillaServer = !_serverSentVersion;
 
             return true;
         }
