@@ -309,8 +309,8 @@ namespace JalvaLix.HungerPangs
             ServerConfig.AutoFrostMead     = autoFrostMead;
             // Copied to statics because the Harmony patch classes are static and cannot reach this
             // instance's fields.
-            s_scaleWithTimeControl			= scaleWithTimeControl;
-            s_noFoodDegradation				= noFoodDegradation;
+            s_scaleWithTimeControl = scaleWithTimeControl;
+            s_noFoodDegradation    = noFoodDegradation;
 
             // Each connection that VersionGate accepts is immediately sent the current ConfigSync
             // and AdminSync state.
